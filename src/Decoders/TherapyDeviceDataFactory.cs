@@ -10,7 +10,6 @@ using Zentevik.Obtedex.TherapyDataContainers.PTD.Events;
 using Zentevik.Obtedex.TherapyDataContainers.PTD.Statistics.Histogram;
 using Zentevik.Obtedex.TherapyDataContainers.PTD.Periodic;
 using Zentevik.Obtedex.TherapyDataContainers.Base;
-using Encore.Utilities.Platforms.Converters;
 
 namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 {
@@ -1010,8 +1009,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
         /// <param name="session">The session to process for the heart rate data.</param>
         private static void ProcessHeartRateData(PeriodicChannel channel, TherapySession session)
         {
-            long maxPulseRate = channel.ChannelInfo.MaxOfRange;
-            long minPulseRate = channel.ChannelInfo.MinOfRange;
+            long maxPulseRate = channel.ChannelInfo.MinOfRange;
+            long minPulseRate = channel.ChannelInfo.MaxOfRange;
             int runningPulseTotal = 0;
             int runningPulseCount = 0;
 
@@ -1029,12 +1028,12 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                         runningPulseTotal += PulseRate;
                         runningPulseCount += 1;
 
-                        if (PulseRate < maxPulseRate)
+                        if (PulseRate > maxPulseRate)
                         {
                             maxPulseRate = PulseRate;
                         }
 
-                        if (PulseRate > minPulseRate)
+                        if (PulseRate < minPulseRate)
                         {
                             minPulseRate = PulseRate;
                         }
@@ -1071,8 +1070,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
         /// <param name="session">The session to process for the Oxygen data.</param>
         private static void ProcessO2Data(PeriodicChannel channel, TherapySession session)
         {
-            long maxO2 = channel.ChannelInfo.MaxOfRange;
-            long minO2 = channel.ChannelInfo.MinOfRange;
+            long maxO2 = channel.ChannelInfo.MinOfRange;
+            long minO2 = channel.ChannelInfo.MaxOfRange;
             int runningO2Total = 0;
             int runningO2Count = 0;
             int runningInvalidCount = 0;
@@ -1115,12 +1114,12 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                         {
                             runningO2Total += spo2;
 
-                            if (spo2 < maxO2)
+                            if (spo2 > maxO2)
                             {
                                 maxO2 = spo2;
                             }
 
-                            if (spo2 > minO2)
+                            if (spo2 < minO2)
                             {
                                 minO2 = spo2;
                             }
