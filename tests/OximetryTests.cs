@@ -39,6 +39,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Tests
 
             TherapySession session = new TherapySession(Night) { SessionID = 3, Duration = TimeSpan.FromMinutes(5) };
             session.PatientConnections.Add(new StateChangeEvent(StateChangeEventType.PatientConnect, TimeSpan.FromSeconds(10)) { Duration = TimeSpan.FromSeconds(200) });
+            PressureChangeEvent laterEvent = new PressureChangeEvent(PressureChangeEventType.ConstantPressure, TimeSpan.FromSeconds(100), 9);
+            session.AddEvent(laterEvent);
             PatientTherapyDeviceData ptd = new PatientTherapyDeviceData();
             ptd.Sessions.Add(session);
             ptd.ChannelSets.Add(3, new List<Channel> { Channel(PeriodicChannelTypes.EventSPO2Channel, 100, spO2), Channel(PeriodicChannelTypes.EventPulseRateChannel, 250, pulse) });
@@ -60,7 +62,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Tests
             Assert.Equal(183u, at96.FindCounterInHistogram(HistogramCounterTypes.Duration).StatValue);
             Assert.DoesNotContain(session.OximetryHistogram, level => level.O2SaturationLevel == 80);
 
-            DurationBasedTherapyEvent desat = Assert.IsType<DurationBasedTherapyEvent>(Assert.Single(session.EventLog));
+            Assert.Same(laterEvent, session.EventLog[1]);
+            DurationBasedTherapyEvent desat = Assert.IsType<DurationBasedTherapyEvent>(session.EventLog[0]);
             Assert.Equal(DurationBasedTherapyEventType.SPO2Desat, desat.Type);
             Assert.Equal(TimeSpan.FromSeconds(71), desat.EventRelativeTime);
             Assert.Equal(TimeSpan.FromSeconds(14), desat.Duration);
