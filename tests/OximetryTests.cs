@@ -30,10 +30,11 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Tests
         [Fact]
         public void WaveformsGiveTheSessionItsOximetryFiguresHistogramAndDesaturationEvents()
         {
-            // Samples 0-9 and 210-219 lie outside the patient connection; their 80 % and 150 bpm must not count.
+            // Samples 0-9 and the second SpO2 wavelet (210-219 s) lie outside the patient connection; their 80 % and
+            // 150 bpm must not count, and that wavelet must not add the first one's desaturation again.
             List<int> spO2 = Repeat(80, 10)
                 .Concat(Repeat(96, 60)).Concat(new[] { 95, 93, 91, 89 }).Concat(Repeat(88, 9)).Concat(new[] { 90, 92, 94 })
-                .Concat(Repeat(96, 124)).Concat(Repeat(80, 10)).ToList();
+                .Concat(Repeat(96, 124)).ToList();
             spO2[160] = 255;
             List<int> pulse = Repeat(150, 10).Concat(new[] { 60, 62, 64, 254, 255, 66, 68, 70, 72, 74 }).ToList();
 
@@ -43,7 +44,9 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Tests
             session.AddEvent(laterEvent);
             PatientTherapyDeviceData ptd = new PatientTherapyDeviceData();
             ptd.Sessions.Add(session);
-            ptd.ChannelSets.Add(3, new List<Channel> { Channel(PeriodicChannelTypes.EventSPO2Channel, 100, spO2), Channel(PeriodicChannelTypes.EventPulseRateChannel, 250, pulse) });
+            PeriodicChannel spO2Channel = Channel(PeriodicChannelTypes.EventSPO2Channel, 100, spO2);
+            spO2Channel.WaveLets.Add(Night.AddSeconds(210), new PeriodicWavelet(Night.AddSeconds(210), Repeat(80, 10)));
+            ptd.ChannelSets.Add(3, new List<Channel> { spO2Channel, Channel(PeriodicChannelTypes.EventPulseRateChannel, 250, pulse) });
 
             TherapyDeviceDataFactory.IntegrateWaveformDataIntoPTDSessions(ptd);
 

@@ -1153,7 +1153,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                     wasInSession = isInSession;
                 }
 
-                if (algo.SpO2DesaturationEvents != null)
+                if (wasInSession && algo.SpO2DesaturationEvents != null)
                 {
                     desaturations.AddRange(algo.SpO2DesaturationEvents);
                 }
