@@ -1075,7 +1075,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
             int runningO2Total = 0;
             int runningO2Count = 0;
             int runningInvalidCount = 0;
-            TimeSpan timeAbove90 = TimeSpan.Zero;
+            TimeSpan timeBelow90 = TimeSpan.Zero;
 
             SleepwareDesaturationAlgorithm algo = new SleepwareDesaturationAlgorithm();
             List<SpO2DesaturationEvent> desaturations = new List<SpO2DesaturationEvent>();
@@ -1126,7 +1126,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                             if (spo2 <= 88)
                             {
-                                timeAbove90 += TimeSpan.FromMilliseconds(channel.ChannelInfo.PeriodInMilliseconds);
+                                timeBelow90 += TimeSpan.FromMilliseconds(channel.ChannelInfo.PeriodInMilliseconds);
                             }
 
                             FindAndUpdateHistogramCounter(histogram, HistogramCounterTypes.Duration, spo2, channel.ChannelInfo.PeriodInMilliseconds / 1000);
@@ -1167,7 +1167,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                 session.AddStatistics(os);
             }
 
-            os.SetStatistic(TimeAtTypes.DurationBelow90, timeAbove90);
+            os.SetStatistic(TimeAtTypes.DurationBelow90, timeBelow90);
             os.SetStatistic(CounterTypes.Desat4PerHourIndex, (uint)desaturations.Count);
 
             if ((runningO2Count - runningInvalidCount) == 0)
