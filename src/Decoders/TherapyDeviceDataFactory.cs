@@ -695,10 +695,10 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
         /// Makes the state event duration based.
         /// </summary>
         /// <param name="session">The session.</param>
-        /// <param name="eventsInDurationTraining">The events in duration training.</param>
+        /// <param name="eventsInDurationTherapy">The events in the duration based therapy.</param>
         /// <param name="scEvent">The sc event.</param>
         /// <returns>If the event signifies a patient change.</returns>
-        private static bool MakeStateEventDurationBased(TherapySession session, List<DeviceEvent> eventsInDurationTraining, StateChangeEvent scEvent)
+        private static bool MakeStateEventDurationBased(TherapySession session, List<DeviceEvent> eventsInDurationTherapy, StateChangeEvent scEvent)
         {
             bool isPatientDisconnectChange = false;
 
@@ -710,28 +710,28 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                     break;
 
                 case StateChangeEventType.PatientDisconnect:
-                    for (int i = 0; i < eventsInDurationTraining.Count; ++i)
+                    for (int i = 0; i < eventsInDurationTherapy.Count; ++i)
                     {
-                        StateChangeEvent previousSCEvent = (StateChangeEvent)eventsInDurationTraining[i];
+                        StateChangeEvent previousSCEvent = (StateChangeEvent)eventsInDurationTherapy[i];
 
                         if (previousSCEvent.Type == StateChangeEventType.AwayModeStart)
                         {
                             TimeSpan duration = scEvent.EventRelativeTime - previousSCEvent.EventRelativeTime;
                             previousSCEvent.Duration = duration;
-                            eventsInDurationTraining.RemoveAt(i);
+                            eventsInDurationTherapy.RemoveAt(i);
                             isPatientDisconnectChange = true;
                         }
                         else if (previousSCEvent.Type == StateChangeEventType.Pause)
                         {
                             TimeSpan duration = scEvent.EventRelativeTime - previousSCEvent.EventRelativeTime;
                             previousSCEvent.Duration = duration;
-                            eventsInDurationTraining.RemoveAt(i);
+                            eventsInDurationTherapy.RemoveAt(i);
                             isPatientDisconnectChange = true;
                         }
                     }
 
                     scEvent.Type = StateChangeEventType.AwayModeStart;
-                    eventsInDurationTraining.Add(scEvent);
+                    eventsInDurationTherapy.Add(scEvent);
                     session.AddEvent(scEvent);
                     break;
 
@@ -739,9 +739,9 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                     {
                         bool shouldRemove = true;
 
-                        for (int i = 0; i < eventsInDurationTraining.Count; ++i)
+                        for (int i = 0; i < eventsInDurationTherapy.Count; ++i)
                         {
-                            StateChangeEvent prevEvent = (StateChangeEvent)eventsInDurationTraining[i];
+                            StateChangeEvent prevEvent = (StateChangeEvent)eventsInDurationTherapy[i];
 
                             if (prevEvent.Type == StateChangeEventType.AwayModeStart ||
                                 prevEvent.Type == StateChangeEventType.PatientConnect)
@@ -762,22 +762,22 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                         if (shouldRemove)
                         {
-                            eventsInDurationTraining.Clear();
+                            eventsInDurationTherapy.Clear();
                         }
                     }
                     break;
 
                 case StateChangeEventType.MaskOff:
                 case StateChangeEventType.MaskOn:
-                    for (int i = 0; i < eventsInDurationTraining.Count; ++i)
+                    for (int i = 0; i < eventsInDurationTherapy.Count; ++i)
                     {
-                        StateChangeEvent prevSCEvent = (StateChangeEvent)eventsInDurationTraining[i];
+                        StateChangeEvent prevSCEvent = (StateChangeEvent)eventsInDurationTherapy[i];
 
                         if (prevSCEvent.Type == StateChangeEventType.PatientConnect)
                         {
                             TimeSpan duration = scEvent.EventRelativeTime - prevSCEvent.EventRelativeTime;
                             prevSCEvent.Duration = duration;
-                            eventsInDurationTraining.RemoveAt(i);
+                            eventsInDurationTherapy.RemoveAt(i);
                             break;
                         }
                     }
@@ -785,7 +785,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                     if (scEvent.Type == StateChangeEventType.MaskOn)
                     {
                         scEvent.Type = StateChangeEventType.PatientConnect;
-                        eventsInDurationTraining.Add(scEvent);
+                        eventsInDurationTherapy.Add(scEvent);
                         session.AddEvent(scEvent);
                     }
                     else
@@ -796,15 +796,15 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                 case StateChangeEventType.Pause:
                 case StateChangeEventType.Resume:
-                    for (int i = 0; i < eventsInDurationTraining.Count; ++i)
+                    for (int i = 0; i < eventsInDurationTherapy.Count; ++i)
                     {
-                        StateChangeEvent prevSCEvent = (StateChangeEvent)eventsInDurationTraining[i];
+                        StateChangeEvent prevSCEvent = (StateChangeEvent)eventsInDurationTherapy[i];
 
                         if (prevSCEvent.Type == StateChangeEventType.Startup)
                         {
                             TimeSpan duration = scEvent.EventRelativeTime - prevSCEvent.EventRelativeTime;
                             prevSCEvent.Duration = duration;
-                            eventsInDurationTraining.RemoveAt(i);
+                            eventsInDurationTherapy.RemoveAt(i);
                             break;
                         }
                     }
@@ -812,7 +812,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                     if (scEvent.Type == StateChangeEventType.Pause)
                     {
                         scEvent.Type = StateChangeEventType.Startup;
-                        eventsInDurationTraining.Add(scEvent);
+                        eventsInDurationTherapy.Add(scEvent);
                         session.AddEvent(scEvent);
                     }
 
@@ -826,9 +826,9 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
         /// Makes the event duration based.
         /// </summary>
         /// <param name="session">The session for the event to be made durationbased.</param>
-        /// <param name="eventsInDurationTraining">The events already added to the duration training session.</param>
+        /// <param name="eventsInDurationTherapy">The events already added to the duration based therapy session.</param>
         /// <param name="devEvent">The event to make duration based.</param>
-        private static void MakeEventDurationBased(TherapySession session, List<DeviceEvent> eventsInDurationTraining, DeviceEvent devEvent, int pressurePeriod, int otherPeriod)
+        private static void MakeEventDurationBased(TherapySession session, List<DeviceEvent> eventsInDurationTherapy, DeviceEvent devEvent, int pressurePeriod, int otherPeriod)
         {
             bool shouldAdd = false;
 
@@ -845,9 +845,9 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                 pcEvent.Duration += TimeSpan.FromSeconds(pressurePeriod);
 
-                for (int i = 0; i < eventsInDurationTraining.Count; ++i)
+                for (int i = 0; i < eventsInDurationTherapy.Count; ++i)
                 {
-                    PressureChangeEvent prevEvent = (PressureChangeEvent)eventsInDurationTraining[i];
+                    PressureChangeEvent prevEvent = (PressureChangeEvent)eventsInDurationTherapy[i];
 
                     if (prevEvent.Type == pcEvent.Type)
                     {
@@ -862,8 +862,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                             }
 
                             prevEvent.Duration = duration;
-                            eventsInDurationTraining.RemoveAt(i);
-                            eventsInDurationTraining.Add(pcEvent);
+                            eventsInDurationTherapy.RemoveAt(i);
+                            eventsInDurationTherapy.Add(pcEvent);
                             session.AddEvent(pcEvent);
                         }
                         else
@@ -881,9 +881,9 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
             {
                 SettingsChangeEvent scEvent = (SettingsChangeEvent)devEvent;
 
-                for (int i = 0; i < eventsInDurationTraining.Count; ++i)
+                for (int i = 0; i < eventsInDurationTherapy.Count; ++i)
                 {
-                    SettingsChangeEvent previousSCEvent = (SettingsChangeEvent)eventsInDurationTraining[i];
+                    SettingsChangeEvent previousSCEvent = (SettingsChangeEvent)eventsInDurationTherapy[i];
 
                     if (previousSCEvent.Type == scEvent.Type)
                     {
@@ -898,8 +898,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                             }
 
                             previousSCEvent.Duration = duration;
-                            eventsInDurationTraining.RemoveAt(i);
-                            eventsInDurationTraining.Add(scEvent);
+                            eventsInDurationTherapy.RemoveAt(i);
+                            eventsInDurationTherapy.Add(scEvent);
                             session.AddEvent(scEvent);
                         }
 
@@ -924,9 +924,9 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                 flEvent.Duration += TimeSpan.FromSeconds(otherPeriod);
 
-                for (int i = 0; i < eventsInDurationTraining.Count; ++i)
+                for (int i = 0; i < eventsInDurationTherapy.Count; ++i)
                 {
-                    FlowEvent prevFlowEvent = (FlowEvent)eventsInDurationTraining[i];
+                    FlowEvent prevFlowEvent = (FlowEvent)eventsInDurationTherapy[i];
 
                     if (prevFlowEvent.Type == flEvent.Type)
                     {
@@ -941,8 +941,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                             }
 
                             prevFlowEvent.Duration = duration;
-                            eventsInDurationTraining.RemoveAt(i);
-                            eventsInDurationTraining.Add(flEvent);
+                            eventsInDurationTherapy.RemoveAt(i);
+                            eventsInDurationTherapy.Add(flEvent);
                             session.AddEvent(flEvent);
                         }
                         else
@@ -959,7 +959,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
             if (shouldAdd)
             {
-                eventsInDurationTraining.Add(devEvent);
+                eventsInDurationTherapy.Add(devEvent);
                 session.AddEvent(devEvent);
             }
         }
