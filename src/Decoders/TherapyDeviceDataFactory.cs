@@ -275,8 +275,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                 TimeSpan respRateInSeconds = TimeSpan.Zero;
                 TimeSpan cpapInSeconds = TimeSpan.Zero;
-                TimeSpan eipapInSeconds = TimeSpan.Zero;
-                TimeSpan iipapInSeconds = TimeSpan.Zero;
+                TimeSpan epapInSeconds = TimeSpan.Zero;
+                TimeSpan ipapInSeconds = TimeSpan.Zero;
                 TimeSpan expTidalVolInSeconds = TimeSpan.Zero;
                 TimeSpan peakFlowInSeconds = TimeSpan.Zero;
                 TimeSpan tbrInSeconds = TimeSpan.Zero;
@@ -284,16 +284,16 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                 float respRateTimeXsetting = 0;
                 float cpapTimeXsetting = 0;
-                float eipapTimeXsetting = 0;
-                float iipapTimeXsetting = 0;
+                float epapTimeXsetting = 0;
+                float ipapTimeXsetting = 0;
                 float expTidalVolTimeXsetting = 0;
                 float peakFlowTimeXsetting = 0;
                 float tbrTimeXsetting = 0;
                 float mvTimeXsetting = 0;
                 float? respRateSetting = -1;
                 float? cpapSetting = -1;
-                float? eipapSetting = -1;
-                float? iipapSetting = -1;
+                float? epapSetting = -1;
+                float? ipapSetting = -1;
                 float? expTidalVolSetting = -1;
                 float? peakFlowSetting = -1;
                 float? tbrSetting = -1;
@@ -322,15 +322,15 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                                 break;
 
                             case PressureChangeEventType.TargetPressure:
-                                eipapSetting = evtPCE.Value;
-                                eipapInSeconds += evtPCE.Duration;
-                                eipapTimeXsetting += (float)(evtPCE.Duration.TotalSeconds * evtPCE.Value);
+                                epapSetting = evtPCE.Value;
+                                epapInSeconds += evtPCE.Duration;
+                                epapTimeXsetting += (float)(evtPCE.Duration.TotalSeconds * evtPCE.Value);
                                 break;
 
                             case PressureChangeEventType.TherapeuticPressure:
-                                iipapSetting = evtPCE.Value;
-                                iipapInSeconds += evtPCE.Duration;
-                                iipapTimeXsetting += (float)(evtPCE.Duration.TotalSeconds * evtPCE.Value);
+                                ipapSetting = evtPCE.Value;
+                                ipapInSeconds += evtPCE.Duration;
+                                ipapTimeXsetting += (float)(evtPCE.Duration.TotalSeconds * evtPCE.Value);
                                 break;
                         }
                     }
@@ -415,16 +415,16 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                     stats.AvgCPAP = cpapSetting.Value;
 
                 // update AverageEPAP
-                if (eipapInSeconds > TimeSpan.Zero)
-                    stats.AvgEPAP = eipapTimeXsetting / (float)eipapInSeconds.TotalSeconds;
-                else if (eipapSetting >= 0)
-                    stats.AvgEPAP = eipapSetting.Value;
+                if (epapInSeconds > TimeSpan.Zero)
+                    stats.AvgEPAP = epapTimeXsetting / (float)epapInSeconds.TotalSeconds;
+                else if (epapSetting >= 0)
+                    stats.AvgEPAP = epapSetting.Value;
 
                 // update AverageIPAP
-                if (iipapInSeconds > TimeSpan.Zero)
-                    stats.AvgIPAP = iipapTimeXsetting / (float)iipapInSeconds.TotalSeconds;
-                else if (iipapSetting >= 0)
-                    stats.AvgIPAP = iipapSetting.Value;
+                if (ipapInSeconds > TimeSpan.Zero)
+                    stats.AvgIPAP = ipapTimeXsetting / (float)ipapInSeconds.TotalSeconds;
+                else if (ipapSetting >= 0)
+                    stats.AvgIPAP = ipapSetting.Value;
 
                 // update AverageExpTidalVol
                 if (expTidalVolInSeconds > TimeSpan.Zero)
