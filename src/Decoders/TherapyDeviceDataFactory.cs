@@ -35,10 +35,10 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
             PatientTherapyDeviceData mergedDevice = tdd1;
 
             //Construct a map of sessions in TDD1 for easy lookup
-            IDictionary<DateTime, TherapySession> TTDSessonMap = new SortedDictionary<DateTime, TherapySession>();
+            IDictionary<DateTime, TherapySession> tdd1SessionMap = new SortedDictionary<DateTime, TherapySession>();
             foreach (TherapySession session in tdd1.Sessions)
             {
-                TTDSessonMap.Add(session.SessionStartTime, session);
+                tdd1SessionMap.Add(session.SessionStartTime, session);
             }
 
             //Iterate through the new TDD to find new therapy sessions to
@@ -50,11 +50,11 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                 {
 
                     //Use the start time as a lookup into the map of TTD sessions
-                    if (TTDSessonMap.ContainsKey(session2.SessionStartTime))
+                    if (tdd1SessionMap.ContainsKey(session2.SessionStartTime))
                     {
                         //Our use of the date time as a key may fail when we go through a fall back time change
 
-                        TherapySession session1 = TTDSessonMap[session2.SessionStartTime];
+                        TherapySession session1 = tdd1SessionMap[session2.SessionStartTime];
 
                         double differenceInSessionDurationInSeconds = session1.Duration.TotalSeconds - session2.Duration.TotalSeconds;
 
@@ -973,30 +973,30 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
         /// <param name="incrementBy">The number to increment by.</param>
         public static void FindAndUpdateHistogramCounter(OximetryHistogram histogram, HistogramCounterTypes counterType, int spO2, uint incrementBy)
         {
-            HistogramCountersAtO2SaturationLevel hico = null;
+            HistogramCountersAtO2SaturationLevel countersAtLevel = null;
 
-            foreach (HistogramCountersAtO2SaturationLevel existingAHI in histogram)
+            foreach (HistogramCountersAtO2SaturationLevel existingCounters in histogram)
             {
-                if (existingAHI.O2SaturationLevel == spO2)
+                if (existingCounters.O2SaturationLevel == spO2)
                 {
-                    hico = existingAHI;
+                    countersAtLevel = existingCounters;
                     break;
                 }
             }
 
-            if (hico == null)
+            if (countersAtLevel == null)
             {
-                hico = new HistogramCountersAtO2SaturationLevel(spO2);
-                hico.Add(new HistogramCounterStatistic(counterType, 0));
-                histogram.Add(hico);
+                countersAtLevel = new HistogramCountersAtO2SaturationLevel(spO2);
+                countersAtLevel.Add(new HistogramCounterStatistic(counterType, 0));
+                histogram.Add(countersAtLevel);
             }
 
-            HistogramCounterStatistic counter = hico.FindCounterInHistogram(counterType);
+            HistogramCounterStatistic counter = countersAtLevel.FindCounterInHistogram(counterType);
 
             if (counter == null)
             {
                 counter = new HistogramCounterStatistic(counterType, 0);
-                hico.Add(counter);
+                countersAtLevel.Add(counter);
             }
 
             counter.StatValue += incrementBy;
