@@ -53,7 +53,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common
         private bool failLevel;                                                                        //Fail criteria flag for SpO2<20%
         private bool failDrop;                                                                         //Fail criteria flag for signal drop in SpO2
         private short waitPeriod = -1;                                                                 //Waiting period in seconds to start checking condition for recording desaturation events in the fail criteria range.
-        private byte precision;                                                                        //Required precision to detect fail criteria signal drop
+        private byte previousSpO2;                                                                     //Previous SpO2 sample, to detect fail criteria signal drop
         private byte failDropHisteresis;                                                               //Minimum step to reach the present signal for SpO2<20%. The next drop test will be only if the 20% SpO2 value is left and another next step reached
 
         #endregion
@@ -98,7 +98,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common
             this.waitPeriod = -1;
             this.failLevel = false;
             this.failDrop = false;
-            this.precision = 0;
+            this.previousSpO2 = 0;
             this.failDropHisteresis = 0;
         }
 
@@ -206,11 +206,11 @@ namespace Zentevik.Obtedex.TherapyParsing.Common
 
             // If we are not in any fail period evaluate if the condition for starting the fail period due to a drop
             // is true
-            if (!this.failDrop && !this.failLevel && spO2 < this.precision && this.precision - spO2 > 30)
+            if (!this.failDrop && !this.failLevel && spO2 < this.previousSpO2 && this.previousSpO2 - spO2 > 30)
             {
                 this.failDrop = true;
                 this.failCriteria = true;
-                this.failDropHisteresis = (byte)(this.precision - 15);
+                this.failDropHisteresis = (byte)(this.previousSpO2 - 15);
             }
 
             // Evaluate depending on each case if the fail period has to start, continue or to end considering the minimum
@@ -230,7 +230,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common
                 this.currentfailCriteria = false;
             }
 
-            this.precision = spO2;
+            this.previousSpO2 = spO2;
 
             if (this.currentfailCriteria)
                 // Invalidate the value
