@@ -112,8 +112,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                 float? ipapSetting = -1;
                 float? settingMaxAPAP = -1;
                 float? settingMinAPAP = -1;
-                float? settingShowRiseSetting = -1;
-                float? settingFlexOrComfundSetting = -1;
+                float? settingFlex = -1;
                 float? settingHumidifier = -1;
 
                 foreach (DeviceEvent evt in session.EventLog)
@@ -168,7 +167,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                                 break;
 
                             case SettingsChangeEventType.SetRiseTimeShowTime:
-                                settingFlexOrComfundSetting = evtSCE.Value;
+                                settingFlex = evtSCE.Value;
                                 break;
 
                             case SettingsChangeEventType.SetHumidifierSetting:
@@ -209,8 +208,8 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                     stats.LastHumidifierSetting = (uint)settingHumidifier.Value;
 
                 // update FlexSetting
-                if (settingFlexOrComfundSetting >= 0)
-                    stats.LastFlexSetting = settingFlexOrComfundSetting.Value;
+                if (settingFlex >= 0)
+                    stats.LastFlexSetting = settingFlex.Value;
 
                 // update LastCPAPpressure
                 stats.LastCPAPpressure = cpapSetting.Value;
