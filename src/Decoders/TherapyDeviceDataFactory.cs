@@ -522,7 +522,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                         break;
                     
                     case DeviceEventCategory.State:
-                        originalEvent.Duration = TimeSpan.FromSeconds(0);
+                        originalEvent.Duration = TimeSpan.Zero;
                         durationSession.AddEvent(originalEvent);
                         break;
 
@@ -535,7 +535,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
                         break;
 
                     case DeviceEventCategory.Therapy:
-                        originalEvent.Duration = TimeSpan.FromSeconds(0);
+                        originalEvent.Duration = TimeSpan.Zero;
                         durationSession.AddEvent(originalEvent);
                         deferredEventsInDurationTherapy.Add(originalEvent);
                         break;
@@ -715,15 +715,13 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                         if (previousSCEvent.Type == StateChangeEventType.AwayModeStart)
                         {
-                            TimeSpan duration = scEvent.EventRelativeTime - previousSCEvent.EventRelativeTime;
-                            previousSCEvent.Duration = duration;
+                            previousSCEvent.Duration = scEvent.EventRelativeTime - previousSCEvent.EventRelativeTime;
                             eventsInDurationTherapy.RemoveAt(i);
                             isPatientDisconnectChange = true;
                         }
                         else if (previousSCEvent.Type == StateChangeEventType.Pause)
                         {
-                            TimeSpan duration = scEvent.EventRelativeTime - previousSCEvent.EventRelativeTime;
-                            previousSCEvent.Duration = duration;
+                            previousSCEvent.Duration = scEvent.EventRelativeTime - previousSCEvent.EventRelativeTime;
                             eventsInDurationTherapy.RemoveAt(i);
                             isPatientDisconnectChange = true;
                         }
@@ -754,8 +752,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                             if (shouldRemove)
                             {
-                                TimeSpan duration = scEvent.EventRelativeTime - prevEvent.EventRelativeTime;
-                                prevEvent.Duration = duration;
+                                prevEvent.Duration = scEvent.EventRelativeTime - prevEvent.EventRelativeTime;
                             }
                         }
 
@@ -774,8 +771,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                         if (prevSCEvent.Type == StateChangeEventType.PatientConnect)
                         {
-                            TimeSpan duration = scEvent.EventRelativeTime - prevSCEvent.EventRelativeTime;
-                            prevSCEvent.Duration = duration;
+                            prevSCEvent.Duration = scEvent.EventRelativeTime - prevSCEvent.EventRelativeTime;
                             eventsInDurationTherapy.RemoveAt(i);
                             break;
                         }
@@ -801,8 +797,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
 
                         if (prevSCEvent.Type == StateChangeEventType.Startup)
                         {
-                            TimeSpan duration = scEvent.EventRelativeTime - prevSCEvent.EventRelativeTime;
-                            prevSCEvent.Duration = duration;
+                            prevSCEvent.Duration = scEvent.EventRelativeTime - prevSCEvent.EventRelativeTime;
                             eventsInDurationTherapy.RemoveAt(i);
                             break;
                         }
@@ -1058,7 +1053,7 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
             {
                 os.SetStatistic(MMAPTypes.PulseRateMax, maxPulseRate);
                 os.SetStatistic(MMAPTypes.PulseRateMin, minPulseRate);
-                os.SetStatistic(MMAPTypes.PulseRateAvg, (float)runningPulseTotal / (float)runningPulseCount);
+                os.SetStatistic(MMAPTypes.PulseRateAvg, (float)runningPulseTotal / runningPulseCount);
             }
         }
 
@@ -1180,10 +1175,10 @@ namespace Zentevik.Obtedex.TherapyParsing.Common.Decoders
             {
                 os.SetStatistic(MMAPTypes.Spo2Max, maxO2);
                 os.SetStatistic(MMAPTypes.Spo2Min, minO2);
-                os.SetStatistic(MMAPTypes.Spo2Avg, (float)runningO2Total / (uint)(runningO2Count - runningInvalidCount));
+                os.SetStatistic(MMAPTypes.Spo2Avg, (float)runningO2Total / (runningO2Count - runningInvalidCount));
 
                 float hours = ((runningO2Count - runningInvalidCount) * channel.ChannelInfo.PeriodInMilliseconds) / 3600000F;
-                os.SetStatistic(MMAPTypes.O2DesatIndex, (float)desaturations.Count / hours);
+                os.SetStatistic(MMAPTypes.O2DesatIndex, desaturations.Count / hours);
             }
 
             if (desaturations.Count > 0)
