@@ -9,7 +9,7 @@ using Zentevik.Obtedex.TherapyParsing.Common.Decoders;
 
 namespace Zentevik.Obtedex.TherapyParsing.Common.Tests
 {
-    public class SessionJobsTests
+    public class SessionTests
     {
         private static readonly DateTime Night = new DateTime(2026, 1, 1, 22, 0, 0);
 
